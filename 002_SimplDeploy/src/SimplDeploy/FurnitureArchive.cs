@@ -1,3 +1,5 @@
+using SimplDeploy.IO;
+
 namespace SimplDeploy
 {
     /// <summary>
@@ -6,5 +8,24 @@ namespace SimplDeploy
     public class FurnitureArchive : FurnitureItem
     {
         public const string ArchiveFileName = "furniture.zip";
+
+        /// <summary>
+        /// XmlSerializer needs this parameterless constructor.
+        /// </summary>
+        public FurnitureArchive()
+        {
+        }
+
+        private FurnitureArchive(string relativePath, string checkSum, long size) : base(relativePath, checkSum, size)
+        {
+        }
+
+        /// <summary>
+        /// The archive's entry for the manifest, as <see cref="FurnitureItem.CreateForPublishing"/> makes it.
+        /// </summary>
+        public static FurnitureArchive CreateArchiveForPublishing(ProjectFile projectFile, string file)
+        {
+            return new FurnitureArchive(GetRelativePathForPublishing(projectFile, file), file.GetSHA256Checksum(out var size), size);
+        }
     }
 }

@@ -25,6 +25,20 @@ namespace SimplDeploy
         }
 
         /// <summary>
+        /// An item for a file under the project's simplDeploy folder, with the path relative to that
+        /// folder (so it starts with the version), its checksum and its size.
+        /// </summary>
+        public static FurnitureItem CreateForPublishing(ProjectFile projectFile, string file)
+        {
+            return new FurnitureItem(GetRelativePathForPublishing(projectFile, file), file.GetSHA256Checksum(out var size), size);
+        }
+
+        protected static string GetRelativePathForPublishing(ProjectFile projectFile, string file)
+        {
+            return Path.GetFullPath(file).Substring(Path.GetFullPath(projectFile.GetProjectSimplDeployFolder()).Length + 1);
+        }
+
+        /// <summary>
         /// Ensures the settled furniture Itemnis settled as expected by manifest
         /// </summary>
         /// <param name="manifest"></param>

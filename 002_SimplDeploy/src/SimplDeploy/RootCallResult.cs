@@ -15,7 +15,7 @@ namespace SimplDeploy
             RootCallException = null;
         }
 
-        private RootCallResult(string updatedPackageFilePath, RootCallResultCode code = RootCallResultCode.UpdateAvailable)
+        private RootCallResult(string updatedPackageFilePath, RootCallResultCode code = RootCallResultCode.UpdatedPackageAvailable)
         {
             Code = code;
             UpdatedPackageFilePath = updatedPackageFilePath;

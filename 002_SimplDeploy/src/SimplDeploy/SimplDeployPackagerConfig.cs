@@ -172,7 +172,7 @@ namespace SimplDeploy
                 customUninstallProcedureEnabled: false,
                 uninstallArgs: null,
                 sdkStyleProject: false,
-                new DeploymentTarget("", factory.ProjectFile)
+                DeploymentTarget.CreateForProject("", factory.ProjectFile.GetDefaultDestinationFolder())
                 );
         }
 
@@ -206,7 +206,7 @@ namespace SimplDeploy
                 customUninstallProcedureEnabled: false,
                 uninstallArgs: null,
                 sdkStyleProject: true,
-                new DeploymentTarget("", factory.ProjectFile)
+                DeploymentTarget.CreateForProject("", factory.ProjectFile.GetDefaultDestinationFolder())
                 );
         }
 

@@ -1,0 +1,13 @@
+namespace SimplDeploy
+{
+    /// <summary>
+    /// What reaching for a package's roots found.
+    /// </summary>
+    public enum RootCallResultCode
+    {
+        UpToDate,
+        UpdatedPackageAvailable,
+        RootCallFailed,
+        RootCallCanceled
+    }
+}
