@@ -339,7 +339,7 @@ namespace SimplDeploy.Mayor
         {
             // The order matters: auto-repair is tested before NewPackage because both apply only
             // when the package is not installed.
-            if (result.Code == RootCallResultCode.Canceled)
+            if (result.Code == RootCallResultCode.RootCallCanceled)
             {
                 Shutdown(ExitCode.Canceled);
                 return;
@@ -417,7 +417,7 @@ namespace SimplDeploy.Mayor
         {
             // The exception propagates to the Initialized handler, which logs it and exits with
             // ExitCode.Error.
-            if (result.Code == RootCallResultCode.UnknownError)
+            if (result.Code == RootCallResultCode.RootCallFailed)
                 throw result.RootCallException ?? new SimpleDeployMayorException("An unknown error occurred. If error persists, please contact the publisher.");
 
             //init wants to welcome the newcomer
@@ -510,6 +510,20 @@ namespace SimplDeploy.Mayor
                 AskUserToRestartPackage();
             else
                 CleanupAndStartPackage();
+        }
+
+        /// <summary>
+        /// Asks the user to restart the package.
+        /// </summary>
+        private void AskUserToRestartPackage()
+        {
+            // The dialog resolves as Restart by itself once the running package exits.
+            if (new UpdateReadyWindow(Mayor.Manifest, Mayor.WaitUntilPackageExits).ShowDialog() != true)
+                return;
+
+            // Harmless when the package has already exited.
+            Mayor.ClosePackage();
+            CleanupAndStartPackage();
         }
 
         /// <summary>

@@ -289,9 +289,9 @@ namespace SimplDeploy
             var fileName = Path.GetFileName(exe);
             OutputLine("Signing '" + fileName + "' ...");
 
-            // The signing tool is expected at this fixed path. If it is missing, the run stops
-            // with a FileNotFoundException as the inner cause.
-            var signTool = @"C:\Program Files (x86)\Microsoft SDKs\ClickOnce\SignTool\signtool.exe";
+            // The newest Windows SDK signing tool, else the ClickOnce one. If it is missing, the run
+            // stops with a FileNotFoundException as the inner cause.
+            var signTool = Constants.Paths.SigningTool;
 
             if (!File.Exists(signTool)) throw new SimplDeployException("SignExeIfNeeded() failed", new FileNotFoundException("SigningTool not found '" + signTool + "'", signTool));
 
@@ -783,11 +783,11 @@ namespace SimplDeploy
         /// </summary>
         private void CopyDirectory(string sourcePath, string destinationPath, CancellationToken cancellationToken, Action<string, string> overrideFileCopy = null)
         {
-            // The trailing backslash makes Replace strip the whole prefix. For example, source
+            // The trailing separator makes Replace strip the whole prefix. For example, source
             // "C:\bin" becomes "C:\bin\", so "C:\bin\x\a.dll" maps to "x\a.dll" under the
             // destination.
-            if (!sourcePath.EndsWith(@"\"))
-                sourcePath += @"\";
+            if (!sourcePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                sourcePath += Path.DirectorySeparatorChar;
 
             var subDirs = Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories);
             foreach (var dirPath in subDirs) Directory.CreateDirectory(Path.Combine(destinationPath, dirPath.Replace(sourcePath, "")));
