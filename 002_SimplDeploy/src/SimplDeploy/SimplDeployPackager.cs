@@ -295,8 +295,7 @@ namespace SimplDeploy
 
             if (!File.Exists(signTool)) throw new SimplDeployException("SignExeIfNeeded() failed", new FileNotFoundException("SigningTool not found '" + signTool + "'", signTool));
 
-            var cert = new X509Certificate2();
-            cert.Import(_certificatePath, _certificatePassword, X509KeyStorageFlags.DefaultKeySet);
+            var cert = new X509Certificate2(_certificatePath, _certificatePassword, X509KeyStorageFlags.DefaultKeySet);
             // The certificate hash is passed through /sha1, so the tool picks exactly the
             // certificate loaded from the file.
             var thumbprint = cert.GetCertHashString();
