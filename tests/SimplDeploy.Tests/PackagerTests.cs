@@ -96,14 +96,14 @@ namespace SimplDeploy.Tests
         }
 
         /// <summary>
-        /// A classic net48 console project with its assembly info, and one target into the destination.
+        /// A classic net48 console project with its assembly info (no publisher), and one target into the destination.
         /// </summary>
         private SimplDeployPackagerConfig CreateConfig()
         {
             var folder = Directory.CreateDirectory(Path.Combine(_temp, "Calc", "Properties")).Parent.FullName;
             File.WriteAllText(Path.Combine(folder, "Program.cs"), "static class Program { static void Main() { } }");
             File.WriteAllText(Path.Combine(folder, "Properties", "AssemblyInfo.cs"),
-                "using System.Reflection;\n[assembly: AssemblyCompany(\"Acme\")]\n[assembly: AssemblyProduct(\"Calc Tool\")]\n[assembly: AssemblyVersion(\"1.2.3.4\")]\n");
+                "using System.Reflection;\n[assembly: AssemblyProduct(\"Calc Tool\")]\n[assembly: AssemblyVersion(\"1.2.3.4\")]\n");
             var projectFile = Path.Combine(folder, "Calc.csproj");
             File.WriteAllText(projectFile, @"<Project ToolsVersion=""15.0"" xmlns=""http://schemas.microsoft.com/developer/msbuild/2003"">
   <Import Project=""$(MSBuildExtensionsPath)\$(MSBuildToolsVersion)\Microsoft.Common.props"" />

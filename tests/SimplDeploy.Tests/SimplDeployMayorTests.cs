@@ -92,11 +92,13 @@ namespace SimplDeploy.Tests
         public void RootsWhereNothingAnswersFail()
         {
             var manifest = new SimplDeployManifest("Prod", "Pub", $"http://127.0.0.1:{GetFreePort()}/", "1.0.0.0", true, false, "", false, "");
+            var tempFolders = GetSimplDeployTempFolders();
 
             var result = new SimplDeployMayor(manifest).ReachForPackagesRoots(CancellationToken.None, true);
 
             Assert.Equal(RootCallResultCode.RootCallFailed, result.Code);
             Assert.NotNull(result.RootCallException);
+            Assert.Equal(tempFolders, GetSimplDeployTempFolders());
         }
 
         [Fact]
@@ -137,16 +139,23 @@ namespace SimplDeploy.Tests
         }
 
         [Fact]
-        public void StartedPackageIsRunningUntilClosed()
+        public void StartedPackageIsRunningUntilANewerVersionsMayorClosesIt()
         {
             var mayor = new SimplDeployMayor(Publish("1.0.0.0"));
             mayor.SettlePackageVersion(CancellationToken.None, true);
+            var newerMayor = new SimplDeployMayor(Publish("1.1.0.0"));
 
             mayor.StartPackage();
-            Assert.True(mayor.PackageIsRunning());
-            mayor.ClosePackage();
+            Assert.True(newerMayor.PackageIsRunning());
+            newerMayor.ClosePackage();
 
             Assert.False(mayor.PackageIsRunning());
+        }
+
+        private static string[] GetSimplDeployTempFolders()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Constants.SimplDeployFolderName);
+            return Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0];
         }
 
         private SimplDeployManifest CreateManifest(string version) =>

@@ -61,20 +61,24 @@ namespace simplDeploy.Mayor
         /// <summary>
         /// Downloads the package at the root URL to a temp file and compares its file version with
         /// the manifest's version. Failures and cancellation come back as results, never thrown.
+        /// The temp folder is removed unless an updated package in it is handed back.
         /// </summary>
         /// <param name="backgroundMode">True when no window shows the work; changes nothing here.</param>
         public RootCallResult ReachForPackagesRoots(CancellationToken token, bool backgroundMode)
         {
+            string tempFolder = null;
             try
             {
-                var tempFolder = PathMonkey.CreateSimplDeployTempDir();
+                tempFolder = PathMonkey.CreateSimplDeployTempDir();
                 var package = Path.Combine(tempFolder, Constants.SimplDeployPackageExe);
                 Download(Manifest.RootUrl, package, token);
 
                 if (Version.Parse(FileVersionInfo.GetVersionInfo(package).FileVersion) > Version.Parse(Manifest.Version))
+                {
+                    tempFolder = null;
                     return RootCallResult.CreateUpdateAvailable(package);
+                }
 
-                DirectoryExtension.DeleteIfExists(tempFolder);
                 return RootCallResult.CreateUpToDate();
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -84,6 +88,10 @@ namespace simplDeploy.Mayor
             catch (Exception e)
             {
                 return RootCallResult.CreateFailed(e);
+            }
+            finally
+            {
+                DirectoryExtension.DeleteIfExists(tempFolder);
             }
         }
 
@@ -221,13 +229,15 @@ namespace simplDeploy.Mayor
         }
 
         /// <summary>
-        /// Processes whose main module is the entry point. Mono runs a managed exe in its runtime's
-        /// process, whose command line names the exe after the runtime's options.
+        /// Processes whose main module is the entry point of any version folder under furniture/:
+        /// during an update the product that runs is the older version. Mono runs a managed exe in
+        /// its runtime's process, whose command line names the exe after the runtime's options.
         /// </summary>
         private List<Process> GetPackageProcesses()
         {
-            var entryPoint = Path.GetFullPath(Manifest.GetEntryPointPath());
-            bool IsEntryPoint(string file) => string.Equals(file, entryPoint, StringComparison.OrdinalIgnoreCase);
+            var furnitureFolder = Path.GetFullPath(Manifest.GetFurnitureFolder());
+            bool IsEntryPoint(string file) => file != null && string.Equals(Path.GetFileName(file), Manifest.EntryPoint, StringComparison.OrdinalIgnoreCase)
+                                              && string.Equals(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(file))), furnitureFolder, StringComparison.OrdinalIgnoreCase);
 
             return Process.GetProcesses().Where(p =>
             {

@@ -9,7 +9,9 @@ namespace simplDeploy.PackageTemplate
 {
     /// <summary>
     /// The package: unpacks the manifest and the Mayor into a new temp folder beside a copy of
-    /// itself, hands the Mayor the root URL of a universal package and runs the Mayor.
+    /// itself, hands the Mayor the root URL of a universal package and starts the Mayor without
+    /// waiting for it: the uninstall entry runs the package folder's copy of this exe with /u, and
+    /// the Mayor then deletes that folder, which Windows refuses for a running exe.
     /// </summary>
     internal static class Program
     {
@@ -17,11 +19,10 @@ namespace simplDeploy.PackageTemplate
         private const string UniversalRootUrlPrefix = "*/";
 
         /// <summary>
-        /// Returns the Mayor's exit code. The /rootUrl=X argument is taken out of the arguments
-        /// handed on to the Mayor. Without it and without a referrer the root URL is written blank,
-        /// which the Mayor reads as missing.
+        /// The /rootUrl=X argument is taken out of the arguments handed on to the Mayor. Without it
+        /// and without a referrer the root URL is written blank, which the Mayor reads as missing.
         /// </summary>
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             var self = Assembly.GetExecutingAssembly().Location;
             var folder = Path.Combine(Path.GetTempPath(), Constants.SimplDeployFolderName, Guid.NewGuid().ToString("N"));
@@ -41,11 +42,7 @@ namespace simplDeploy.PackageTemplate
                     rootUrlArg?.Substring(RootUrlSwitch.Length) ?? ReferrerFolder(self));
 
             var mayorArgs = string.Join(" ", args.Where(a => a != rootUrlArg).Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
-            using (var mayor = Process.Start(new ProcessStartInfo(Path.Combine(folder, Constants.SimplDeployMayorExe), mayorArgs) { UseShellExecute = false, WorkingDirectory = folder }))
-            {
-                mayor.WaitForExit();
-                return mayor.ExitCode;
-            }
+            Process.Start(new ProcessStartInfo(Path.Combine(folder, Constants.SimplDeployMayorExe), mayorArgs) { UseShellExecute = false, WorkingDirectory = folder })?.Dispose();
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace SimplDeploy
             var lines = GetAssemblyLines().Select(line =>
             {
                 var attribute = values.Keys.FirstOrDefault(a => GetAttributeRegex(a).IsMatch(line));
-                return attribute == null ? line : $"[assembly: {attribute}(\"{values[attribute].Replace("\"", "\\\"")}\")]";
+                return attribute == null ? line : $"[assembly: {attribute}(\"{values[attribute]?.Replace("\"", "\\\"")}\")]";
             }).ToArray();
 
             File.WriteAllLines(GetAssemblyInfoPath(), lines);
