@@ -104,10 +104,12 @@ namespace SimplDeploy.Mayor
             InitializeComponent();
 
             // Lets RunAction see that the window is already closing, for example after Cancel, so
-            // it does not close it a second time.
+            // it does not close it a second time. Closing before the work has finished cancels the
+            // work's token.
             Closing += (sender, args) =>
                        {
                            _closing = true;
+                           _cancellationTokenSource?.Cancel();
                        };
             // While Alt is held, WPF reports the pressed key in SystemKey, not Key. The modifier
             // test is exact, so Alt+Shift+C does not cancel.
@@ -160,7 +162,10 @@ namespace SimplDeploy.Mayor
         public void Dispose()
         {
             _cancellationTokenSource?.Dispose();
-            _task?.Dispose();
+            // A canceled window can close before the work has observed its token, and a task that
+            // is still running can not be disposed.
+            if (_task?.IsCompleted == true)
+                _task.Dispose();
         }
 
         /// <summary>
@@ -213,6 +218,10 @@ namespace SimplDeploy.Mayor
             // the title bar (null) both count as canceled.
             Canceled = !DialogResult.GetValueOrDefault();
 
+            // A finished run rethrows the work's exception here, to the caller of Start.
+            if (!Canceled)
+                _task!.GetAwaiter().GetResult();
+
             return result;
         }
 
@@ -243,7 +252,14 @@ namespace SimplDeploy.Mayor
                                  WaitForMinTime();
                              });
 
-            await _task;
+            try
+            {
+                await _task;
+            }
+            catch
+            {
+                // Start hands a failure on to its caller; after a cancel nobody waits for it.
+            }
 
             // The user already closed the window, so there is nothing left to close.
             if (_closing)

@@ -25,7 +25,7 @@ public static class SharedHelper
         string line = lines.SingleOrDefault(l => LineContainsParameter(l, parameterName));
         if (line == null) return false;
 
-        value = line.Split('=')[1].Trim();
+        value = line.Split(new[] { '=' }, 2)[1].Trim();
         return !string.IsNullOrWhiteSpace(value);
     }
 

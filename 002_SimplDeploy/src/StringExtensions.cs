@@ -37,6 +37,7 @@ public static class StringExtensions
             .Replace(':', '!')
             .Replace('\\', '!')
             .Replace('?', '@')
+            .Replace('*', '@')
             .Replace('"', '@')
             .Replace('<', '@')
             .Replace('>', '@')

@@ -19,7 +19,10 @@ namespace SimplDeploy.Tests
             var file = Path.GetTempFileName();
 
             manifest.SaveToXml(file);
-            var loaded = SimplDeployManifest.LoadFromXml(file);
+            SimplDeployManifest loaded;
+            // Loading only reads, so a reader that shares the file for reading alone does not block it.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                loaded = SimplDeployManifest.LoadFromXml(file);
 
             Assert.Equal("https://downloads.test/my-app/My%20App.simplDeploy-package.exe", loaded.RootUrl);
             Assert.Equal("https://downloads.test/my-app", loaded.RootUrlWithoutPackageName);

@@ -75,7 +75,9 @@ namespace SimplDeploy.Tests
             var file = Path.GetTempFileName();
 
             config.SaveToXml(file);
-            var loaded = SimplDeployPackagerConfig.LoadFromXml(file);
+            SimplDeployPackagerConfig loaded;
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                loaded = SimplDeployPackagerConfig.LoadFromXml(file);
 
             Assert.DoesNotContain("pfx secret", File.ReadAllText(file));
             Assert.Equal("pfx secret", loaded.CertificatePassword);

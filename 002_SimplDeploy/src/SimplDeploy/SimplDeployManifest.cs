@@ -56,7 +56,7 @@ namespace SimplDeploy
         {
             // Prohibiting DTDs and clearing the resolver keeps the reader from processing DTDs or
             // fetching external resources.
-            using (var stream = new FileStream(path, FileMode.Open))
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             using (var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
             {
                 return GetSerializer().Deserialize(reader) as SimplDeployManifest;

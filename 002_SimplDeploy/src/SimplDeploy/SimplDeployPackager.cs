@@ -396,9 +396,9 @@ namespace SimplDeploy
 
         /// <summary>
         /// Surrounds the text with spaces and centers it in a bar of '=' characters. For " abc "
-        /// (length 5) the left offset is (119-5)/2 = 57. The loop appends '=' and inserts the text
-        /// once the result reaches 57 characters, then keeps appending up to 120: 57 '=', the text,
-        /// 58 '='. Text of 119 characters or more is returned without a bar.
+        /// (length 5) the left offset is (119-5)/2 = 57. The loop inserts the text once the result
+        /// holds 57 characters (at once for an offset of 0), and appends '=' up to 120: 57 '=', the
+        /// text, 58 '='. Text of 119 characters or more is returned without a bar.
         /// </summary>
         private string PrepareLine(string line)
         {
@@ -413,9 +413,9 @@ namespace SimplDeploy
             // characters long.
             while (result.Length <= 119)
             {
-                result += "=";
                 if (result.Length == leftCenter)
                     result += line;
+                result += "=";
             }
 
             return result;
@@ -849,11 +849,11 @@ namespace SimplDeploy
 
             /// <summary>
             /// Limits console output to errors, and sends errors to the log file with the append
-            /// option.
+            /// option. The path is quoted, as the temp folder can contain spaces.
             /// </summary>
             public string BuildParams()
             {
-                return "/clp:ErrorsOnly /fl1 /flp1:logfile=" + LogFilePath + ";append;verbosity=n;errorsonly";
+                return "/clp:ErrorsOnly /fl1 /flp1:logfile=\"" + LogFilePath + "\";append;verbosity=n;errorsonly";
             }
         }
     }

@@ -287,7 +287,7 @@ namespace SimplDeploy
         {
             try
             {
-                using (var stream = new FileStream(path, FileMode.Open))
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     var config = GetSerializer().Deserialize(stream) as SimplDeployPackagerConfig;
 

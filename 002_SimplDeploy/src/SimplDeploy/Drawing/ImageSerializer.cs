@@ -29,10 +29,10 @@ namespace SimplDeploy.Drawing
                 return null;
             }
 
-            using (MemoryStream toStream = new MemoryStream(Convert.FromBase64String(base64)))
-            {
-                return System.Drawing.Image.FromStream(toStream);
-            }
+            // The image reads from its stream for as long as it lives, so the stream is not
+            // disposed here; a MemoryStream holds no unmanaged resource.
+            MemoryStream toStream = new MemoryStream(Convert.FromBase64String(base64));
+            return System.Drawing.Image.FromStream(toStream);
         }
 
     }
