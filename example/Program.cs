@@ -25,7 +25,7 @@ namespace SimplDeploy.Example
             var exampleFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
             var templateZip = args.Length > 2
                 ? args[2]
-                : Path.Combine(exampleFolder, "..", "001_SimplDeployMayor", "src", "bin", "Release", "net48", Constants.PackageTemplateProjectZip);
+                : Path.Combine(exampleFolder, "..", "SimplDeploy.Mayor", "src", "bin", "Release", "net48", Constants.PackageTemplateProjectZip);
             FileExtension.Copy(templateZip, PathMonkey.GetPackageTemplateProjectZip());
 
             var config = SimplDeployPackagerConfig.LoadFromProject(Path.Combine(exampleFolder, "Product", "Product.csproj"), SimplDeployPackagerConfig.BuildConfigRelease);

@@ -44,7 +44,7 @@ namespace SimplDeploy.Tests
         {
             // The Mayor's output of the configuration the tests run under: tests/SimplDeploy.Tests/bin/<config>/net48.
             var configuration = new DirectoryInfo(_testFolder).Parent.Name;
-            FileExtension.Copy(Path.Combine(_testFolder, "..", "..", "..", "..", "..", "001_SimplDeployMayor", "src", "bin", configuration, "net48", Constants.PackageTemplateProjectZip),
+            FileExtension.Copy(Path.Combine(_testFolder, "..", "..", "..", "..", "..", "SimplDeploy.Mayor", "src", "bin", configuration, "net48", Constants.PackageTemplateProjectZip),
                 PathMonkey.GetPackageTemplateProjectZip());
 
             Assert.True(Package(CreateConfig(), out var exception), _output.ToString());
