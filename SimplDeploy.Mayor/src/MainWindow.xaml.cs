@@ -102,10 +102,10 @@ namespace SimplDeploy.Mayor
             // The log is rebuilt from the embedded template on every call, so only the latest
             // message is kept.
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            var logfilePath = Path.Combine(baseDir, "simplDeploy.Mayor.log");
+            var logfilePath = Path.Combine(baseDir, Constants.SimplDeployMayorLog);
             FileExtension.DeleteIfExists(logfilePath);
 
-            WriteResourceToFile("simplDeploy.Mayor.log", baseDir);
+            WriteResourceToFile(Constants.SimplDeployMayorLog, baseDir);
 
             var oldLines = File.ReadAllLines(logfilePath);
 
@@ -176,7 +176,7 @@ namespace SimplDeploy.Mayor
         private void Launch()
         {
             var bDir = AppDomain.CurrentDomain.BaseDirectory;
-            var manifestPath = Path.Combine(bDir, "simplDeploy-manifest.xml");
+            var manifestPath = Path.Combine(bDir, Constants.SimplDeployManifestFileName);
             var manifest = SimplDeployManifest.LoadFromXml(manifestPath);
 
             // Runs only when the manifest still holds the universal root URL. The value is written
@@ -188,7 +188,7 @@ namespace SimplDeploy.Mayor
 
                 // The "rootUrl" parameter is read from the source named by the package executable
                 // path followed by ":SIMPLDEPLOY".
-                if (!SharedHelper.TryReadParameterFromIni($@"{Path.Combine(bDir, "simplDeploy-package.exe")}:SIMPLDEPLOY", "rootUrl", out var rootUrl))
+                if (!SharedHelper.TryReadParameterFromIni(Path.Combine(bDir, Constants.SimplDeployPackageExe) + Constants.SimplDeployAlternateDataStream, Constants.SimplDeployRootUrlParameterName, out var rootUrl))
                     throw new SimplDeployException("RootUrl missing, use /rootUrl=https://somerooturl/ to pass missing rootUrl to mayor.");
 
                 manifest.ReplaceUniversalRootUrl(rootUrl);
@@ -378,7 +378,7 @@ namespace SimplDeploy.Mayor
             // Inside the package folder, simplDeploy-package.exe is started; anywhere else, a
             // fresh install is performed.
             if (StartedFromPackageFolder())
-                StartProcess("simplDeploy-package.exe");
+                StartProcess(Constants.SimplDeployPackageExe);
             else
                 SettleNewcomer();
         }

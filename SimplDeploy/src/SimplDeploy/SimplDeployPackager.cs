@@ -123,7 +123,7 @@ namespace SimplDeploy
                 // The template zip is extracted once. Every target later copies its own project
                 // from this extracted folder, so the folder must stay in place until the loop
                 // ends.
-                var mayorExe = Path.Combine(ExtractProjectTemplate(), "simplDeploy.Mayor.exe");
+                var mayorExe = Path.Combine(ExtractProjectTemplate(), Constants.SimplDeployMayorExe);
                 SignExeIfNeeded(mayorExe, cancellationToken);
 
                 // Each successful target raises the counter, so the error message can tell how
@@ -161,8 +161,8 @@ namespace SimplDeploy
         /// </summary>
         private string CreateFurnitureArchive(string templateFolderForVersion)
         {
-            var furnitureArchiveFilePathTemp = Path.Combine(_productProjectFile.GetProjectSimplDeployFolder(), "furniture.zip.simpl.deploy");
-            var furnitureArchiveFilePath = Path.Combine(_productProjectFile.GetProjectSimplDeployFolder(), _manifest.Version, "furniture.zip.simpl.deploy");
+            var furnitureArchiveFilePathTemp = Path.Combine(_productProjectFile.GetProjectSimplDeployFolder(), FurnitureArchive.ArchiveFileName + Constants.SimplDeployFileExtension);
+            var furnitureArchiveFilePath = Path.Combine(_productProjectFile.GetProjectSimplDeployFolder(), _manifest.Version, FurnitureArchive.ArchiveFileName + Constants.SimplDeployFileExtension);
 
             FileExtension.DeleteIfExists(furnitureArchiveFilePathTemp);
 
@@ -606,7 +606,7 @@ namespace SimplDeploy
         /// </summary>
         private void SaveManifest(string targetPath)
         {
-            _manifest.SaveToXml(Path.Combine(targetPath, "simplDeploy-manifest.xml"));
+            _manifest.SaveToXml(Path.Combine(targetPath, Constants.SimplDeployManifestFileName));
         }
 
         /// <summary>
@@ -615,7 +615,7 @@ namespace SimplDeploy
         /// </summary>
         private string BuildAssemblyName()
         {
-            return _manifest.Product!.EscapeNameForFileSystem() + ".simplDeploy-package";
+            return _manifest.Product!.EscapeNameForFileSystem() + "." + Constants.SimplDeployPackageSuffix;
         }
 
         /// <summary>
@@ -644,7 +644,7 @@ namespace SimplDeploy
 
         private static string BuildProjectFileFullPath(string projectPath)
         {
-            return Path.Combine(projectPath, "simplDeploy.PackageTemplate.csproj");
+            return Path.Combine(projectPath, Constants.PackageTemplateProjectFile);
         }
 
         private bool TryUpdateAssemblyName(XContainer propertyGroup)
@@ -662,7 +662,7 @@ namespace SimplDeploy
         /// </summary>
         private static bool TryUpdateProjectGuid(Guid projectGuid, XContainer propertyGroup)
         {
-            var projectGuids = propertyGroup.ElementsByLocalName("ProjectGuid").ToArr();
+            var projectGuids = propertyGroup.ElementsByLocalName(Constants.ProjectFileElements.PropertyGroupElements.ProjectGuid).ToArr();
             if (projectGuids.Length != 1) return false;
 
             projectGuids[0].SetValue(projectGuid.ToString("B").ToUpper());

@@ -96,7 +96,7 @@ namespace SimplDeploy
         [XmlElement("sdkStyleProject")]
         public bool SdkStyleProject { get; set; }
 
-        public static readonly string[] DefaultBuildConfigs = new string[] { "Debug", "Release" };
+        public static readonly string[] DefaultBuildConfigs = new string[] { BuildConfigDebug, BuildConfigRelease };
 
         /// <summary>
         /// Loads an <see cref="SimplDeployPackagerConfig"/> starting from values from a project file
@@ -148,9 +148,9 @@ namespace SimplDeploy
         {
             string[] assemblyInfoLines = factory.ProjectIsFullySupportedFrameworkProject() ? factory.GetAssemblyLines().ToArr() : new string[] { };
 
-            var publisher = factory.GetAssemblyInfo(assemblyInfoLines, "AssemblyCompany");
-            var product = factory.GetAssemblyInfo(assemblyInfoLines, "AssemblyProduct");
-            var version = factory.GetAssemblyInfo(assemblyInfoLines, "AssemblyVersion");
+            var publisher = factory.GetAssemblyInfo(assemblyInfoLines, Constants.AssemblyInfoAttributes.AssemblyCompany);
+            var product = factory.GetAssemblyInfo(assemblyInfoLines, Constants.AssemblyInfoAttributes.AssemblyProduct);
+            var version = factory.GetAssemblyInfo(assemblyInfoLines, Constants.AssemblyInfoAttributes.AssemblyVersion);
             var entryPoint = factory.TryPredictAssemblyEntryPoint();
 
             return new SimplDeployPackagerConfig(
