@@ -114,24 +114,24 @@ namespace SimplDeploy.Mayor
             var newLines = message.Split(new[] { "\r\n" }, StringSplitOptions.None);
 
             // The output has as many lines as the longer of the template and the message.
-            var lines = oldLines.Length > newLines.Length ? oldLines.Length : newLines.Length;
+            var lineCount = oldLines.Length > newLines.Length ? oldLines.Length : newLines.Length;
 
-            var arr = new string[lines];
-            var inner = "";
+            var logLines = new string[lineCount];
+            var templateLine = "";
 
-            for (var i = 0; i < lines; i++)
+            for (var i = 0; i < lineCount; i++)
             {
                 if (i < oldLines.Length)
-                    inner = oldLines[i];
+                    templateLine = oldLines[i];
 
-                var line = inner;
+                var line = templateLine;
                 if (i < newLines.Length)
                     line += newLines[i];
 
-                arr[i] = line;
+                logLines[i] = line;
             }
 
-            File.WriteAllLines(logfilePath, arr);
+            File.WriteAllLines(logfilePath, logLines);
         }
 
         /// <summary>
@@ -139,19 +139,19 @@ namespace SimplDeploy.Mayor
         /// </summary>
         /// <param name="resourceName">Name of the resource.</param>
         /// <param name="directory">The directory.</param>
-        /// <exception cref="SimplDeployException">Embedded-Resource '{resourceNames}' not found.</exception>
+        /// <exception cref="SimplDeployException">Embedded-Resource '{manifestResourceName}' not found.</exception>
         private static void WriteResourceToFile(string resourceName, string directory)
         {
             var assembly = typeof(MainWindow).Assembly;
 
             // For example, "simplDeploy.Mayor.log" resolves to
             // "SimplDeploy.Mayor.simplDeploy.Mayor.log".
-            var resourceNames = typeof(MainWindow)!.Namespace + "." + resourceName;
+            var manifestResourceName = typeof(MainWindow)!.Namespace + "." + resourceName;
             var filePath = Path.Combine(directory, resourceName);
 
-            using var resourceStream = assembly.GetManifestResourceStream(resourceNames);
+            using var resourceStream = assembly.GetManifestResourceStream(manifestResourceName);
             using var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
-            (resourceStream ?? throw new SimplDeployException($"Embedded-Resource '{resourceNames}' not found.")).CopyTo(fileStream);
+            (resourceStream ?? throw new SimplDeployException($"Embedded-Resource '{manifestResourceName}' not found.")).CopyTo(fileStream);
         }
 
         /// <summary>
@@ -175,8 +175,8 @@ namespace SimplDeploy.Mayor
         /// </summary>
         private void Launch()
         {
-            var bDir = AppDomain.CurrentDomain.BaseDirectory;
-            var manifestPath = Path.Combine(bDir, Constants.SimplDeployManifestFileName);
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var manifestPath = Path.Combine(baseDir, Constants.SimplDeployManifestFileName);
             var manifest = SimplDeployManifest.LoadFromXml(manifestPath);
 
             // Runs only when the manifest still holds the universal root URL. The value is written
@@ -188,7 +188,7 @@ namespace SimplDeploy.Mayor
 
                 // The "rootUrl" parameter is read from the source named by the package executable
                 // path followed by ":SIMPLDEPLOY".
-                if (!SharedHelper.TryReadParameterFromIni(Path.Combine(bDir, Constants.SimplDeployPackageExe) + Constants.SimplDeployAlternateDataStream, Constants.SimplDeployRootUrlParameterName, out var rootUrl))
+                if (!SharedHelper.TryReadParameterFromIni(Path.Combine(baseDir, Constants.SimplDeployPackageExe) + Constants.SimplDeployAlternateDataStream, Constants.SimplDeployRootUrlParameterName, out var rootUrl))
                     throw new SimplDeployException("RootUrl missing, use /rootUrl=https://somerooturl/ to pass missing rootUrl to mayor.");
 
                 manifest.ReplaceUniversalRootUrl(rootUrl);

@@ -98,27 +98,27 @@ public static class SharedHelper
 
         public static bool TryGetFileContent(string path, out string[] lines)
         {
-            var FileHandle = GetFileHandle(path, FileAccess.Read, FileMode.Open, FileShare.Read);
+            var fileHandle = GetFileHandle(path, FileAccess.Read, FileMode.Open, FileShare.Read);
             // On failure lines is an empty array, never null.
             lines = new string[0];
-            if (FileHandle.IsInvalid)
+            if (fileHandle.IsInvalid)
             {
                 return false;
             }
             else
             {
-                using (var fs = new FileStream(FileHandle, FileAccess.Read))
+                using (var fs = new FileStream(fileHandle, FileAccess.Read))
                 {
                     using (var sr = new StreamReader(fs))
                     {
-                        List<string> lines2 = new List<string>();
+                        List<string> readLines = new List<string>();
                         while (true)
                         {
                             string line = sr.ReadLine();
                             if (line == null) break;
-                            lines2.Add(line);
+                            readLines.Add(line);
                         }
-                        lines = lines2.ToArray();
+                        lines = readLines.ToArray();
                         return true;
                     }
                 }
@@ -127,9 +127,9 @@ public static class SharedHelper
 
         public static FileStream CreateFileStream(string path, FileAccess access, FileMode mode, FileShare share)
         {
-            var FileHandle = GetFileHandle(path, access, mode, share);
+            var fileHandle = GetFileHandle(path, access, mode, share);
 
-            if (FileHandle.IsInvalid)
+            if (fileHandle.IsInvalid)
             {
                 // Win32Exception without arguments takes the last Win32 error, which SetLastError
                 // on CreateFile preserves.
@@ -137,7 +137,7 @@ public static class SharedHelper
             }
             else
             {
-                return new FileStream(FileHandle, access);
+                return new FileStream(fileHandle, access);
             }
         }
 

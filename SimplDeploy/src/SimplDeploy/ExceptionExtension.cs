@@ -7,13 +7,13 @@ namespace SimplDeploy
         public static string GetFullTechnicalExceptionMessage(this Exception exception, string intro = null)
         {
             string result = "";
-            string preseed = "";
+            string indent = "";
             var innermostTrace = "";
             while (exception != null)
             {
-                result += $"{preseed}Exception of type [{exception.GetType()}] was thrown '{exception.Message}'.\r\n";
+                result += $"{indent}Exception of type [{exception.GetType()}] was thrown '{exception.Message}'.\r\n";
                 // Each nested exception is indented four more spaces.
-                preseed += "    ";
+                indent += "    ";
                 // Keeps the trace of the innermost exception that has one. A null trace does not
                 // overwrite an earlier one.
                 innermostTrace = exception.StackTrace ?? innermostTrace;

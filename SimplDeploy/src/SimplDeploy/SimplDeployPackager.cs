@@ -383,9 +383,9 @@ namespace SimplDeploy
         {
             try
             {
-                var assemblyName = "SimplDeploy." + "landingPage.html";
+                var resourceName = "SimplDeploy." + "landingPage.html";
 
-                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(assemblyName))
+                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                     return stream?.ReadAllBytes();
             }
             catch

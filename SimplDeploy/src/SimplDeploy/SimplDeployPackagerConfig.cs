@@ -403,7 +403,7 @@ namespace SimplDeploy
 
         public bool ProductInfosAreEqual(SimplDeployPackagerConfig toCompare)
         {
-            static bool isHandled(string prop, string propValueInThis, string propValueInOther)
+            static bool valuesAreEqual(string prop, string propValueInThis, string propValueInOther)
             {
                 // an empty value here does not match a set value in the other instance
                 if (string.IsNullOrWhiteSpace(propValueInThis) && !string.IsNullOrWhiteSpace(propValueInOther)) return false;
@@ -418,9 +418,9 @@ namespace SimplDeploy
 
             if (toCompare == null) throw new ArgumentNullException(nameof(toCompare));
             // null-safety
-            if (!isHandled(nameof(toCompare.Product), Product, toCompare.Product)) return false;
-            if (!isHandled(nameof(toCompare.Version), Version, toCompare.Version)) return false;
-            if (!isHandled(nameof(toCompare.Publisher), Publisher, toCompare.Publisher)) return false;
+            if (!valuesAreEqual(nameof(toCompare.Product), Product, toCompare.Product)) return false;
+            if (!valuesAreEqual(nameof(toCompare.Version), Version, toCompare.Version)) return false;
+            if (!valuesAreEqual(nameof(toCompare.Publisher), Publisher, toCompare.Publisher)) return false;
 
             return true;
         }
