@@ -146,7 +146,7 @@ namespace SimplDeploy.Mayor
 
             // For example, "simplDeploy.Mayor.log" resolves to
             // "SimplDeploy.Mayor.simplDeploy.Mayor.log".
-            var manifestResourceName = typeof(MainWindow)!.Namespace + "." + resourceName;
+            var manifestResourceName = typeof(MainWindow).Namespace + "." + resourceName;
             var filePath = Path.Combine(directory, resourceName);
 
             using var resourceStream = assembly.GetManifestResourceStream(manifestResourceName);
@@ -238,7 +238,7 @@ namespace SimplDeploy.Mayor
         private bool ArgsContainSwitch(params string[] switches)
         {
             // Matches whole arguments only, ignoring case, so "/b" does not match "/bg".
-            return _args.Args.ToList().Any(a => switches.ToList().Any(s => s.ToLower() == a.ToLower()));
+            return _args.Args.Any(a => switches.Any(s => s.ToLower() == a.ToLower()));
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace SimplDeploy.Mayor
         /// </summary>
         private void SayGoodByeInteractive()
         {
-            var askForUninstall = new SettlerWantsToLeaveWindow(Mayor!.Manifest);
+            var askForUninstall = new SettlerWantsToLeaveWindow(Mayor.Manifest);
             // Anything but an explicit true, including closing the window, aborts the uninstall
             // without a message.
             if (askForUninstall.ShowDialog() != true)
@@ -320,7 +320,7 @@ namespace SimplDeploy.Mayor
         /// <returns>A value of type <see cref="RootCallResult" />.</returns>
         private RootCallResult ReachForPackagesRootsInteractive()
         {
-            using (var ltaWindow = new LongTermActionWindow(Mayor!.Manifest))
+            using (var ltaWindow = new LongTermActionWindow(Mayor.Manifest))
             {
                 ltaWindow.UpdateWaitInformation(new Run("reaching for packages roots ..."));
                 var result = ltaWindow.Start(cancelToken => Mayor.ReachForPackagesRoots(cancelToken, BackgroundMode()));
@@ -358,7 +358,7 @@ namespace SimplDeploy.Mayor
                 return;
             }
 
-            if (!Mayor!.IsPackageInstalled())
+            if (!Mayor.IsPackageInstalled())
             {
                 NewPackage(result);
                 return;
@@ -405,7 +405,7 @@ namespace SimplDeploy.Mayor
         private bool StartedFromPackageFolder()
         {
             // This is a substring test on the path, not a path comparison.
-            return AppDomain.CurrentDomain.BaseDirectory.Contains(Mayor!.Manifest.GetPackageFolder());
+            return AppDomain.CurrentDomain.BaseDirectory.Contains(Mayor.Manifest.GetPackageFolder());
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace SimplDeploy.Mayor
         /// <returns>A value of type <see cref="bool" />.</returns>
         private bool InstallationNeedToBeAutoRepaired()
         {
-            return !Mayor!.IsPackageInstalled() && Mayor.UninstallInfoExists();
+            return !Mayor.IsPackageInstalled() && Mayor.UninstallInfoExists();
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace SimplDeploy.Mayor
             var aborted = false;
 
             if (QuietMode)
-                Mayor!.SettlePackageVersion(System.Threading.CancellationToken.None, BackgroundMode());
+                Mayor.SettlePackageVersion(System.Threading.CancellationToken.None, BackgroundMode());
             else
                 aborted = DoSettlingInteractive("settled");
 
@@ -464,7 +464,7 @@ namespace SimplDeploy.Mayor
         private void SettleUpdate()
         {
             // Also reached directly through /up, so an already current install is a no-op.
-            if (Mayor!.IsPackageInstalledWithCurrentVersion())
+            if (Mayor.IsPackageInstalledWithCurrentVersion())
                 return;
 
             var aborted = false;
@@ -490,7 +490,7 @@ namespace SimplDeploy.Mayor
         /// <returns>A value of type <see cref="bool" />.</returns>
         private bool DoSettlingInteractive(string actionDescriptionForUI)
         {
-            using (var ltaWindow = new LongTermActionWindow(Mayor!.Manifest))
+            using (var ltaWindow = new LongTermActionWindow(Mayor.Manifest))
             {
                 ltaWindow.UpdateWaitInformation(CreateSettleProgressInformation(actionDescriptionForUI, 0, null));
                 // The second callback switches the bar back to indeterminate for extraction; the
@@ -506,7 +506,7 @@ namespace SimplDeploy.Mayor
         /// </summary>
         private void StartUpdatedVersion()
         {
-            if (Mayor!.PackageIsRunning())
+            if (Mayor.PackageIsRunning())
                 AskUserToRestartPackage();
             else
                 CleanupAndStartPackage();
@@ -547,7 +547,7 @@ namespace SimplDeploy.Mayor
                 return;
             }
 
-            using (var ltaWindow = new LongTermActionWindow(Mayor!.Manifest))
+            using (var ltaWindow = new LongTermActionWindow(Mayor.Manifest))
             {
                 ltaWindow.UpdateWaitInformation(new Run("Cleanup older versions ..."));
                 ltaWindow.Start(cToken => { Mayor.TryCleanupOlderVersions(); });
@@ -617,8 +617,8 @@ namespace SimplDeploy.Mayor
             // Forwards this process's arguments plus the mayor's extra ones. Trim drops the space
             // when either part is empty. The file path is set whenever the code is
             // UpdatedPackageAvailable.
-            StartProcess(result.UpdatedPackageFilePath ! ,
-                ($"{ProcessExtension.GetArgsString()} {Mayor.ArgsToRunUpdatedPackage()}").Trim());
+            StartProcess(result.UpdatedPackageFilePath,
+                $"{ProcessExtension.GetArgsString()} {Mayor.ArgsToRunUpdatedPackage()}".Trim());
         }
 
         /// <summary>

@@ -133,7 +133,7 @@ public static class SharedHelper
             {
                 // Win32Exception without arguments takes the last Win32 error, which SetLastError
                 // on CreateFile preserves.
-                throw new System.IO.IOException("Could not open file stream.", new Win32Exception());
+                throw new IOException("Could not open file stream.", new Win32Exception());
             }
             else
             {

@@ -489,13 +489,11 @@ namespace SimplDeploy
             {
                 if (!_packagerConfig.ShipPdb && srcFile.EndsWith(PdbFileExtension)) return;
 
-                var dest = destFile ?? "";
-
                 OutputLine($"Copy furniture-item '{srcFile}'");
 
-                FileExtension.Copy(srcFile, dest);
+                FileExtension.Copy(srcFile, destFile);
 
-                furniture.Add(dest);
+                furniture.Add(destFile);
             });
 
             return furniture;
@@ -615,7 +613,7 @@ namespace SimplDeploy
         /// </summary>
         private string BuildAssemblyName()
         {
-            return _manifest.Product!.EscapeNameForFileSystem() + "." + Constants.SimplDeployPackageSuffix;
+            return _manifest.Product.EscapeNameForFileSystem() + "." + Constants.SimplDeployPackageSuffix;
         }
 
         /// <summary>

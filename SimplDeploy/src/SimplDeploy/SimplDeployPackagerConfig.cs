@@ -294,7 +294,7 @@ namespace SimplDeploy
                     if (config?.SavePassword == true && !string.IsNullOrWhiteSpace(config.CertificatePasswordEncrypted))
                     {
                         config.CertificatePassword =
-                            SimplDeploy.Security.Cryptography.StringCipher.Decrypt(config.CertificatePasswordEncrypted, CipherKey);
+                            StringCipher.Decrypt(config.CertificatePasswordEncrypted, CipherKey);
                     }
 
                     if (config != null && config.TimeStampServerUrl == null)
